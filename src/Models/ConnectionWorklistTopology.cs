@@ -17,7 +17,7 @@ public static class ConnectionWorklistTopology
     /// <summary>Remontée LIS→Automate via TCP dans le sens ressources LIS (accept), en ASTM.</summary>
     public static bool LisUploadUsesAstmInboundLink(ConnectionConfig cfg) =>
         LisPushesOrders(cfg)
-        && cfg.TcpMode == TcpMode.TcpAcceptHost
+        && cfg.TcpMode == TcpConnectionMode.TcpAcceptHost
         && cfg.LabProtocol == LabProtocol.AstmE1381Lis01A2;
 
     /// <summary>Automate lance QBP; lien TCP dans le sens ressources Automate (connect).</summary>

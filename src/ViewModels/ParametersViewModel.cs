@@ -268,6 +268,8 @@ public partial class ParametersViewModel : ObservableObject
     }
 
     partial void OnStreamInitialRequestStateChanged(bool value) => OnPropertyChanged(nameof(ShowStreamInitialRequestControls));
+    partial void OnSelectedAnalyzerChanged(string value) => OnPropertyChanged(nameof(ShowMultiSampleGenerateAction));
+    partial void OnSelectedTransportChanged(string value) => IsSerial = value == "Série (COM)";
 
     /// <summary>
     /// These comparisons are ordinal and must match the literals in the Available* lists exactly.
@@ -345,6 +347,23 @@ public partial class ParametersViewModel : ObservableObject
         // With no cached catalog, the selection becomes the empty string rather than null.
         SelectedCatalogVersion = AvailableCatalogVersions.FirstOrDefault() ?? string.Empty;
         SelectedStatCatalogVersion = AvailableStatCatalogVersions.FirstOrDefault() ?? string.Empty;
+        _simulationService.ActiveTests = Tests;
+        RebuildCatalogVersionOptions();
+    }
+
+    private readonly Hl70078FlagsStore _flagsStore = new();
+    private readonly EncodedResultCatalogStore _encodedStore = new();
+
+    public ParametersViewModel(
+        Hl70078FlagsStore flagsStore,
+        EncodedResultCatalogStore encodedStore,
+        ConnectionManager connectionManager,
+        LogsViewModel logs,
+        LisSimulationService? simulationService)
+        : this(simulationService)
+    {
+        _flagsStore = flagsStore;
+        _encodedStore = encodedStore;
     }
 
     public ObservableCollection<TestLineViewModel> Tests { get; }
@@ -630,6 +649,7 @@ public partial class ParametersViewModel : ObservableObject
 
         // Each active line with no probability is reported once. The toast shows "vide" when the
         // raw probability is null.
+        ApplyStatusMessage = scenario.Report;
         foreach (var line in scenario.RemovedActiveLinesWithoutProbability)
         {
             ToastNotificationManager.Warning(
@@ -723,5 +743,216 @@ public partial class ParametersViewModel : ObservableObject
         }
 
         Tests.Remove(item);
+    }
+
+    public SidRequestGenerationRequest? RealisticSimulationRequest { get; private set; }
+
+    [RelayCommand]
+    private async Task ConfigureRealisticSimulationAsync()
+    {
+        var request = await SelectRealisticLisSimulationConfigurationAsync(RealisticSimulationRequest);
+        if (request is null)
+        {
+            return;
+        }
+
+        RealisticSimulationRequest = request;
+        ApplyStatusMessage = $"Simulation réaliste configurée : {request.TestCodes.Count} test(s) actif(s).";
+    }
+
+    [RelayCommand]
+    private async Task OpenHl70078FlagsAsync()
+    {
+        if (App.MainWindow is Window owner)
+        {
+            await new Views.Hl70078FlagsDialog { DataContext = new Hl70078FlagsDialogViewModel(_flagsStore) }.ShowDialog<bool?>(owner);
+        }
+    }
+
+    [RelayCommand]
+    private async Task OpenEncodedResultsAsync()
+    {
+        if (App.MainWindow is Window owner)
+        {
+            await new Views.EncodedResultsDialog { DataContext = new EncodedResultsDialogViewModel(_encodedStore) }.ShowDialog<bool?>(owner);
+        }
+    }
+
+    private static ResultCatalogManager.SampleCatalog LoadCatalog(string version) =>
+        ResultCatalogManager.LoadSample(ResultCatalogManager.ResolveSampleFilePath(null, version), version);
+
+    private void RebuildCatalogVersionOptions()
+    {
+        var supported = LisProtocolSpecs.GetSupportedAssetVersions(SelectedProtocol).ToHashSet();
+        var previous = SelectedCatalogVersion;
+        var previousStat = SelectedStatCatalogVersion;
+        Refill(AvailableCatalogVersions, ResultCatalogManager.GetCachedCatalogVersions().Where(supported.Contains));
+        Refill(AvailableStatCatalogVersions,
+            ResultCatalogManager.GetCachedCatalogVersions(includeStatCatalogues: true).Where(v => v.Contains("stat") && supported.Contains(v)));
+        SelectedCatalogVersion = AvailableCatalogVersions.Contains(previous) ? previous : AvailableCatalogVersions.FirstOrDefault() ?? string.Empty;
+        SelectedStatCatalogVersion = AvailableStatCatalogVersions.Contains(previousStat) ? previousStat : AvailableStatCatalogVersions.FirstOrDefault() ?? string.Empty;
+    }
+
+    private static void Refill(ObservableCollection<string> target, IEnumerable<string> items)
+    {
+        var list = items.ToList();
+        target.Clear();
+        foreach (var item in list)
+        {
+            target.Add(item);
+        }
+    }
+
+    // Analyseur multi-paramètres (« six en un ») interrogé en question multi-échantillons.
+    private bool IsSixInOneCompatibleProfile() =>
+        IsMultiSampleSource && LoadCatalog(SelectedCatalogVersion).Analyzers.Any(a => a.Name == SelectedAnalyzer && a.MultiParameter);
+
+    private bool TryResolveOverlayProfileKey(string analyzer, out string? key)
+    {
+        key = LoadCatalog(SelectedCatalogVersion).Analyzers
+            .FirstOrDefault(a => string.Equals(a.Name, analyzer, StringComparison.OrdinalIgnoreCase))?.ProfileKey;
+        if (key is null && UseGenericSampleOverlay)
+        {
+            key = "generic";
+        }
+
+        return key is not null;
+    }
+
+    private string? ResolveSelectedBarcodeOrNull() =>
+        string.IsNullOrWhiteSpace(ManualSampleBarcodeInput) ? null : ManualSampleBarcodeInput.Trim();
+
+    private string ResolveSelectedPresenceIndicators() =>
+        SelectedPresenceIndicatorScenario != "Aucun" ? SelectedPresenceIndicatorScenario : PresenceIndicators;
+
+    private ResultCatalogManager.ResultGenerationScenario BuildResultGenerationScenario() =>
+        new(SelectedSampleScenario, SelectedDilutionScenario, SelectedInstrumentErrorScenario,
+            MultiParamLowEnabled, MultiParamNormalEnabled, MultiParamHighEnabled, MultiParamErrorEnabled);
+
+    // Surcharge clinique saisie ligne par ligne ; null quand tout est vide.
+    private ScenarioBanksDialogResult? BuildClinicalSurcharge()
+    {
+        static List<string> L(params string[] values) =>
+            values.Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v.Trim()).ToList();
+        var surcharge = new ScenarioBanksDialogResult(
+            Clinical: L(ScenarioClinical1, ScenarioClinical2, ScenarioClinical3),
+            Prescribers: L(ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3),
+            Services: L(ScenarioService1, ScenarioService2, ScenarioService3),
+            BirthDates: L(ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3));
+        return surcharge.Clinical.Count + surcharge.Prescribers.Count + surcharge.Services.Count + surcharge.BirthDates.Count == 0
+            ? null
+            : surcharge;
+    }
+
+    private static bool IsSystemCatalogVersion(string version) =>
+        ResultCatalogManager.ShippedSample.Versions.Any(v => v.System && v.Version == version);
+
+    // Le catalogue système du protocole porte sa propre banque : tirage selon une loi normale.
+    private static bool IsProtocolBankCatalogue(string resolvedVersion) => IsSystemCatalogVersion(resolvedVersion);
+
+    private string? GetMultiSampleAnalyzerScope() =>
+        TryResolveOverlayProfileKey(SelectedAnalyzer, out var key) ? key : null;
+
+    private List<string> GetActiveTestCodesForSidRequest() =>
+        Tests.Select(t => t.LisCode.Trim()).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+    private SimulatorProfilePayload BuildProfilePayload() => new()
+    {
+        Protocol = SelectedProtocol,
+        Transport = SelectedTransport,
+        ComPort = ComPort,
+        BaudRate = SelectedBaudRate,
+        DataBits = SelectedDataBits,
+        StopBits = SelectedStopBits,
+        Parity = SelectedParity,
+        TcpPort = TcpPort,
+        InboundCommand = SelectedInboundCommand,
+        StreamInitialRequestState = StreamInitialRequestState,
+        StartSimulationTest = StartSimulationTest,
+        Analyzer = SelectedAnalyzer,
+        SimulationSource = SelectedSimulationSource,
+        SampleScenario = SelectedSampleScenario,
+        PresenceIndicatorScenario = SelectedPresenceIndicatorScenario,
+        DilutionScenario = SelectedDilutionScenario,
+        InstrumentErrorScenario = SelectedInstrumentErrorScenario,
+        ServiceLabel = SelectedServiceLabel,
+        ScenarioClinical = [ScenarioClinical1, ScenarioClinical2, ScenarioClinical3],
+        ScenarioPrescribers = [ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3],
+        ScenarioServices = [ScenarioService1, ScenarioService2, ScenarioService3],
+        ScenarioBirthDates = [ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3],
+        ConfirmResponse = ConfirmResponse,
+        SampleResponse = SampleResponse,
+        BarcodeSidResponse = BarcodeSidResponse,
+        CatalogVersion = SelectedCatalogVersion,
+        StatCatalogVersion = SelectedStatCatalogVersion,
+        ManualSampleBarcode = ManualSampleBarcodeInput,
+        SimulateDisturbance = SimulateDisturbance,
+        MultiParamLow = MultiParamLowEnabled,
+        MultiParamNormal = MultiParamNormalEnabled,
+        MultiParamHigh = MultiParamHighEnabled,
+        MultiParamError = MultiParamErrorEnabled,
+        Tests = Tests.Select(t => new TestLinePayload { LisCode = t.LisCode, ProbabilityRaw = t.ProbabilityRaw, IsOptional = t.IsOptional }).ToList()
+    };
+
+    private void ApplyProfilePayload(SimulatorProfilePayload payload)
+    {
+        static string At(List<string> values, int index) => values.ElementAtOrDefault(index) ?? string.Empty;
+
+        IsLoadingProfile = true;
+        try
+        {
+            SelectedProtocol = LisProtocolSpecs.Supported.Contains(payload.Protocol) ? payload.Protocol : LisProtocolSpecs.AstmE1381;
+            SelectedTransport = payload.Transport;
+            ComPort = payload.ComPort;
+            SelectedBaudRate = payload.BaudRate;
+            SelectedDataBits = payload.DataBits;
+            SelectedStopBits = payload.StopBits;
+            SelectedParity = payload.Parity;
+            TcpPort = payload.TcpPort;
+            SelectedInboundCommand = payload.InboundCommand;
+            StreamInitialRequestState = payload.StreamInitialRequestState;
+            StartSimulationTest = payload.StartSimulationTest;
+            SelectedAnalyzer = payload.Analyzer;
+            SelectedSimulationSource = payload.SimulationSource;
+            SelectedSampleScenario = payload.SampleScenario;
+            SelectedPresenceIndicatorScenario = payload.PresenceIndicatorScenario;
+            SelectedDilutionScenario = payload.DilutionScenario;
+            SelectedInstrumentErrorScenario = payload.InstrumentErrorScenario;
+            SelectedServiceLabel = payload.ServiceLabel;
+            (ScenarioClinical1, ScenarioClinical2, ScenarioClinical3) = (At(payload.ScenarioClinical, 0), At(payload.ScenarioClinical, 1), At(payload.ScenarioClinical, 2));
+            (ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3) = (At(payload.ScenarioPrescribers, 0), At(payload.ScenarioPrescribers, 1), At(payload.ScenarioPrescribers, 2));
+            (ScenarioService1, ScenarioService2, ScenarioService3) = (At(payload.ScenarioServices, 0), At(payload.ScenarioServices, 1), At(payload.ScenarioServices, 2));
+            (ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3) = (At(payload.ScenarioBirthDates, 0), At(payload.ScenarioBirthDates, 1), At(payload.ScenarioBirthDates, 2));
+            ConfirmResponse = payload.ConfirmResponse;
+            SampleResponse = payload.SampleResponse;
+            BarcodeSidResponse = payload.BarcodeSidResponse;
+            ManualSampleBarcodeInput = payload.ManualSampleBarcode;
+            SimulateDisturbance = payload.SimulateDisturbance;
+            MultiParamLowEnabled = payload.MultiParamLow;
+            MultiParamNormalEnabled = payload.MultiParamNormal;
+            MultiParamHighEnabled = payload.MultiParamHigh;
+            MultiParamErrorEnabled = payload.MultiParamError;
+            Tests.Clear();
+            foreach (var t in payload.Tests)
+            {
+                Tests.Add(new TestLineViewModel { LisCode = t.LisCode, ProbabilityRaw = t.ProbabilityRaw, IsOptional = t.IsOptional });
+            }
+        }
+        finally
+        {
+            IsLoadingProfile = false;
+        }
+
+        // Le changement de protocole a été ignoré pendant le chargement : options et notifications rafraîchies ici.
+        OnSelectedProtocolChanged(SelectedProtocol);
+        if (AvailableCatalogVersions.Contains(payload.CatalogVersion))
+        {
+            SelectedCatalogVersion = payload.CatalogVersion;
+        }
+
+        if (AvailableStatCatalogVersions.Contains(payload.StatCatalogVersion))
+        {
+            SelectedStatCatalogVersion = payload.StatCatalogVersion;
+        }
     }
 }

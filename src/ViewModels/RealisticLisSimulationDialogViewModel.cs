@@ -2,6 +2,7 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalriRel.Models;
+using JalriRel.Services;
 
 namespace JalriRel.ViewModels;
 
@@ -107,6 +108,41 @@ public partial class RealisticLisSimulationDialogViewModel : ViewModelBase
 
         window.Close(true);
     }
+
+    private IReadOnlyList<string> _activeTests = [];
+
+    internal void Initialize(SidRequestGenerationRequest? existingRequest, IEnumerable<string> activeTests)
+    {
+        _activeTests = activeTests.ToList();
+        ConfirmedOptions = null;
+        if (existingRequest?.Options is not { } o)
+            return;
+        UseFixedInterval = o.UseFixedInterval;
+        FixedIntervalMinutes = (decimal)o.FixedIntervalMinutes;
+        RangeMinMinutes = (decimal)o.RangeMinMinutes;
+        RangeMaxMinutes = (decimal)o.RangeMaxMinutes;
+        DurationHours = (decimal)o.DurationHours;
+        DurationMinutes = (decimal)o.DurationMinutes;
+        SidUseTimestamp = o.SidUseTimestamp;
+        SidFirstNumber = o.SidFirstNumber;
+        SidPrefix = o.SidPrefix;
+        SidSuffix = o.SidSuffix;
+    }
+
+    /// <summary>Sans confirmation (aucune fenêtre principale), la demande reprend l'état initialisé du dialogue.</summary>
+    internal SidRequestGenerationRequest BuildRequest() => new(ConfirmedOptions ?? new RealisticLisSimulationOptions
+    {
+        UseFixedInterval = UseFixedInterval,
+        FixedIntervalMinutes = (double)FixedIntervalMinutes,
+        RangeMinMinutes = (double)RangeMinMinutes,
+        RangeMaxMinutes = (double)RangeMaxMinutes,
+        DurationHours = (double)DurationHours,
+        DurationMinutes = (double)DurationMinutes,
+        SidUseTimestamp = SidUseTimestamp,
+        SidFirstNumber = (int)SidFirstNumber,
+        SidPrefix = SidPrefix.Trim(),
+        SidSuffix = SidSuffix.Trim(),
+    }, _activeTests);
 
     [RelayCommand]
     private void Cancel(object? parameter)

@@ -1,0 +1,3 @@
+namespace JalriRel.ViewModels;
+
+public enum ApplicationSettingsSection { About, License, Language }

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace JalriRel.Views;
+
+public partial class BulkWorkloadSampleCountDialog : Window
+{
+    public BulkWorkloadSampleCountDialog()
+    {
+        InitializeComponent();
+    }
+}

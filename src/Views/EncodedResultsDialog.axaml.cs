@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace JalriRel.Views;
+
+public partial class EncodedResultsDialog : Window
+{
+    public EncodedResultsDialog()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace JalriRel.Views;
+
+public partial class Hl70078FlagsDialog : Window
+{
+    public Hl70078FlagsDialog()
+    {
+        InitializeComponent();
+    }
+}
