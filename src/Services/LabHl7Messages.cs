@@ -91,7 +91,7 @@ public static class LabHl7Messages
             segs.Add(Seg("OBR", (1, i.ToString()), (2, r.OrderId), (4, $"{r.TestCode}^{r.TestName}^L")));
             segs.Add(Seg("ORC", (1, "SC"), (2, r.OrderId), (5, "CM")));
             segs.Add(Seg("OBX", (1, "1"), (2, numeric ? "NM" : "ST"), (3, $"{r.TestCode}^{r.TestName}^L"), (4, "1"), (5, r.Value),
-                (6, r.Unit), (7, r.ReferenceRange), (8, r.AbnormalFlag), (11, r.Status), (14, c.Hl7Engine.Timestamp())));
+                (6, r.Unit.Replace("^", @"\S\")), (7, r.ReferenceRange), (8, r.AbnormalFlag), (11, r.Status), (14, c.Hl7Engine.Timestamp())));
             if (r.QcLot.Length > 0 || r.QcLevel.Length > 0)
                 segs.Add(Seg("NTE", (1, "1"), (3, $"{r.QcLot}^{r.QcLevel}"), (4, cfg?.RecvLotNteIdentifier)));
             if (r.QcAnnotation.Length > 0)
@@ -171,7 +171,7 @@ public static class LabHl7Messages
                 TestCode = obx.Component(3, 1),
                 TestName = obx.Component(3, 2),
                 Value = obx[5],
-                Unit = obx.Component(6, 1),
+                Unit = obx.Component(6, 1).Replace(@"\S\", "^"),
                 ReferenceRange = obx[7],
                 AbnormalFlag = obx[8].Length > 0 ? obx[8] : "N",
                 Status = obx[11].Length > 0 ? obx[11] : "F",

@@ -214,7 +214,7 @@ public partial class ScenariosViewModel : ViewModelBase
     /// </summary>
     partial void OnFlowIntervalMinutesChanged(decimal value) => OnPropertyChanged(nameof(FlowSummary));
 
-    /// <summary>LIS poll interval (seconds) during <see cref="AutomateResultsAcrossAllTubesAsync"/>. Lower = faster discovery, higher LIS query traffic.</summary>
+    /// <summary>LIS poll interval (seconds) during <see cref="RunAutomateResultsAsync"/>. Lower = faster discovery, higher LIS query traffic.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(AutomateSummary))]
     private decimal _automatePollIntervalSeconds = 5;
