@@ -293,6 +293,7 @@ public partial class ScenariosViewModel : ViewModelBase
     {
         OnPropertyChanged(nameof(ShowCompletionBanner));
         OnPropertyChanged(nameof(ScenarioBusyDisplayText));
+        Notify(nameof(ShowRealisticLisStopButton), nameof(ShowPauseScenarioButton), nameof(ShowResumeScenarioButton));
         NotifyAllScenarioCommands();
     }
 
