@@ -48,7 +48,7 @@ public sealed class LocalizationService : System.ComponentModel.INotifyPropertyC
         CultureInfo.CurrentUICulture = new CultureInfo(Culture);
         if (persist)
             SaveCulture(Culture);
-        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
+        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Item"));
         CultureChanged?.Invoke(this, EventArgs.Empty);
     }
 
