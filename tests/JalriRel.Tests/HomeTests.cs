@@ -89,11 +89,12 @@ public class HomeTests
     {
         var src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src"));
         var used = new HashSet<string>();
-        var pattern = new Regex(@"Loc\.[TF]\(\s*""([^""]+)""|\[([A-Z][A-Za-z]+\.[A-Za-z.]+)\], Source|""((?:Manual|Session|Lang)\.[A-Za-z.]+)""");
+        var pattern = new Regex(@"""((?:App|Config|Home|Lang|License|Manual|Session|Settings)\.[A-Za-z0-9.]+)""|\[([A-Z][A-Za-z]+\.[A-Za-z.]+)\], Source");
         foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
                      .Where(f => f.EndsWith(".cs") || f.EndsWith(".axaml")))
-            foreach (Match m in pattern.Matches(File.ReadAllText(file)))
-                used.Add(m.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value);
+            foreach (var line in File.ReadLines(file).Where(l => !l.TrimStart().StartsWith("//")))
+                foreach (Match m in pattern.Matches(line))
+                    used.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
 
         Assert.NotEmpty(used);
         foreach (var culture in LocalizationService.SupportedCultures)
