@@ -63,7 +63,19 @@ public sealed class LisPeer
         {
             foreach (var r in results)
             {
-                _s.Results.Add(r.WithAbnormalFlagDescription(LabHl7Messages.DescribeFlags(r.AbnormalFlag, flags)));
+                var stored = r.WithAbnormalFlagDescription(LabHl7Messages.DescribeFlags(r.AbnormalFlag, flags));
+                _s.Results.Add(stored);
+                if (stored.IsQualityControl)
+                    _s.QcPoints.Add(new QcChartPoint
+                    {
+                        TestCode = stored.TestCode, TestName = stored.TestName, SampleId = stored.SampleId, OrderId = stored.OrderId,
+                        RunIndex = _s.QcPoints.Count(p => p.TestCode == stored.TestCode && p.SampleId == stored.SampleId) + 1,
+                        Timestamp = stored.Timestamp, ValueRaw = stored.Value, Unit = stored.Unit, ReferenceRange = stored.ReferenceRange,
+                        NumericValue = double.TryParse(stored.Value.Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                            System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null,
+                        QcLot = stored.QcLot, QcLevel = stored.QcLevel, AbnormalFlag = stored.AbnormalFlag,
+                        AbnormalFlagDescription = stored.AbnormalFlagDescription, Status = stored.Status
+                    });
                 foreach (var row in _s.ServerWorklist.Where(e =>
                              string.Equals(e.SampleId, r.SampleId, StringComparison.OrdinalIgnoreCase)
                              && string.Equals(e.TestCode, r.TestCode, StringComparison.OrdinalIgnoreCase)))

@@ -3,9 +3,4 @@ using JalriRel.Models;
 namespace JalriRel.Services;
 
 /// <summary>Catalogue des résultats codés (OBX-5) avec leur indicateur d'anomalie, modifiable par l'utilisateur.</summary>
-public sealed class EncodedResultCatalogStore() : JsonListStore<EncodedResultDefinition>("encoded-results.json", () =>
-[
-    new() { Value = "POS", Description = "Positif", AbnormalFlag = "A" },
-    new() { Value = "NEG", Description = "Négatif", AbnormalFlag = "N" },
-    new() { Value = "IND", Description = "Indéterminé", AbnormalFlag = "A" }
-]);
+public sealed class EncodedResultCatalogStore() : JsonListStore<EncodedResultDefinition>("encoded-results.json", () => []);

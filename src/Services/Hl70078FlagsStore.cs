@@ -7,8 +7,6 @@ public sealed class Hl70078FlagsStore() : JsonListStore<Hl7AbnormalFlagDefinitio
 [
     new() { Value = "H", Description = "Au-dessus de la valeur normale haute" },
     new() { Value = "L", Description = "En dessous de la valeur normale basse" },
-    new() { Value = "HH", Description = "Au-dessus du seuil critique haut" },
-    new() { Value = "LL", Description = "En dessous du seuil critique bas" },
     new() { Value = "A", Description = "Anormal" },
     new() { Value = "N", Description = "Normal" }
 ]);

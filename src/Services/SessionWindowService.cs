@@ -29,6 +29,8 @@ public static class SessionWindowService
 
     public static ObservableCollection<SessionTabItem> OpenSessionTabs { get; } = new();
     public static int OpenSessionCount => OpenSessionTabs.Count;
+    /// <summary>Paramètres du lanceur, transmis aux sessions (simulation réaliste).</summary>
+    public static ParametersViewModel? Parameters { get; set; }
     public static event EventHandler? SessionCountChanged;
 
     /// <summary>Ouvre le lien ; lève une exception si la connexion échoue (aucun onglet n'est alors créé).</summary>

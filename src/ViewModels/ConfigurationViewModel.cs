@@ -40,7 +40,7 @@ public partial class ConfigurationViewModel : ViewModelBase
         _logs = logs;
         _statusChanged = statusChanged;
         _connected = connected;
-        Parameters = parameters;
+        Parameters = SessionWindowService.Parameters = parameters;
         _navigateLicense = navigateLicense;
         _lockServerSettings = lockServerSettings;
         FirewallBlocked = firewallBlocked;

@@ -110,7 +110,7 @@ public partial class ScenariosViewModel : ViewModelBase
         StartImmediateBatchCommand.NotifyCanExecuteChanged();
         StartNumberedSeriesCommand.NotifyCanExecuteChanged();
         StartTimedFlowCommand.NotifyCanExecuteChanged();
-        StartAutomateResultsCommand.NotifyCanExecuteChanged();
+        AutomateStartCommand.NotifyCanExecuteChanged();
         StartAutomateResultsCommand.NotifyCanExecuteChanged();
         StartAutomateQueryOnlyCommand.NotifyCanExecuteChanged();
         StartAutomateCreateAndRespondCommand.NotifyCanExecuteChanged();
@@ -535,7 +535,7 @@ public partial class ScenariosViewModel : ViewModelBase
                  {
                      StartImmediateBatchCommand, StartNumberedSeriesCommand, StartTimedFlowCommand,
                      StartAutomateResultsCommand, StartAutomateQueryOnlyCommand, StartAutomateCreateAndRespondCommand,
-                     OpenAdvancedAutomateDialogCommand, OpenAdvancedIncrementalDialogCommand,
+                     AutomateStartCommand, OpenAdvancedAutomateDialogCommand, OpenAdvancedIncrementalDialogCommand,
                      OpenAdvancedRealisticDialogCommand, OpenBulkWorkloadDialogCommand,
                      CancelRealisticLisSimulationCommand, CancelAutomateRandomResultsCommand,
                      PauseScenarioCommand, ResumeScenarioCommand,
@@ -582,14 +582,19 @@ public partial class ScenariosViewModel : ViewModelBase
         _ => DateTime.Now.ToString("yyMMddHHmmss"), false);
 
     /// <summary>Un échantillon tout de suite puis un par intervalle, jusqu'à la fin de la durée.</summary>
-    private Task RunTimedAsync(string label, double minutes, Func<double> gapSeconds, Func<int, string> sid, bool realistic) =>
+    private Task RunTimedAsync(string label, double minutes, Func<double> gapSeconds, Func<int, string> sid, bool realistic,
+        IReadOnlyList<string>? testCodes = null) =>
         RunScenarioAsync(label, realistic, false, "analyse(s) publiée(s)", async ct =>
         {
             var banks = new ScenarioBanksStore().GetData();
+            // Les tests actifs de la demande réaliste remplacent ceux des banques.
+            var tests = testCodes is { Count: > 0 }
+                ? testCodes.Select(c => banks.Tests.FirstOrDefault(t => t.Code == c) ?? new ScenarioTestItem { Code = c, ProportionPercent = 100 }).ToList()
+                : banks.Tests;
             var end = DateTime.Now.AddMinutes(minutes);
             for (int k = 0; DateTime.Now < end; k++)
             {
-                await PublishAsync(MakeSample(banks, sid(k), banks.Tests), ct);
+                await PublishAsync(MakeSample(banks, sid(k), tests), ct);
                 var next = DateTime.Now.AddSeconds(Math.Max(1, gapSeconds()));
                 if (next >= end) break;
                 ScenarioBusyDetail = $"{label} : {_samples} envoyé(s), prochain à {next:HH:mm:ss}";
@@ -624,13 +629,14 @@ public partial class ScenariosViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanStartLis))]
     private async Task OpenAdvancedRealisticDialogAsync()
     {
-        var vm = new RealisticLisSimulationDialogViewModel();
-        if (!await ShowDialogAsync(new RealisticLisSimulationDialog { DataContext = vm }) || vm.ConfirmedOptions is not { } o)
+        var parameters = SessionWindowService.Parameters ?? new ParametersViewModel();
+        if (await parameters.SelectRealisticLisSimulationConfigurationAsync(parameters.RealisticSimulationRequest) is not { } request)
             return;
+        var o = request.Options;
         await RunTimedAsync("Simulation réaliste", o.DurationHours * 60 + o.DurationMinutes,
             () => 60 * (o.UseFixedInterval ? o.FixedIntervalMinutes : Uniform(o.RangeMinMinutes, o.RangeMaxMinutes)),
             k => o.SidPrefix + (o.SidUseTimestamp ? DateTime.Now.ToString("yyMMddHHmmss") : (o.SidFirstNumber + k).ToString(CultureInfo.InvariantCulture)) + o.SidSuffix,
-            true);
+            true, request.TestCodes);
     }
 
     [RelayCommand(CanExecute = nameof(CanStartLis))]
@@ -719,6 +725,24 @@ public partial class ScenariosViewModel : ViewModelBase
                 await DelayAsync(TimeSpan.FromSeconds(poll), ct);
             }
         });
+
+    /// <summary>Démarrer du panneau Automate : lance la carte Automate sélectionnée.</summary>
+    [RelayCommand(CanExecute = nameof(CanAutomateStart))]
+    private Task AutomateStartAsync() => SelectedCard switch
+    {
+        ScenarioCardKind.Automate => StartAutomateResultsCommand.ExecuteAsync(null),
+        ScenarioCardKind.AutomateQueryOnly => StartAutomateQueryOnlyCommand.ExecuteAsync(null),
+        ScenarioCardKind.AutomateCreate => StartAutomateCreateAndRespondCommand.ExecuteAsync(null),
+        _ => Task.CompletedTask
+    };
+
+    private bool CanAutomateStart() => SelectedCard switch
+    {
+        ScenarioCardKind.Automate => CanStartAutomateResults(),
+        ScenarioCardKind.AutomateQueryOnly => CanStartAutomateQueryOnly(),
+        ScenarioCardKind.AutomateCreate => CanStartAutomateCreateAndRespond(),
+        _ => false
+    };
 
     [RelayCommand(CanExecute = nameof(CanStartAutomateQueryOnly))]
     private Task StartAutomateQueryOnlyAsync() => RunScenarioAsync("Interrogation seule", false, false, "analyse(s) reçue(s)", async ct =>

@@ -50,6 +50,8 @@ public partial class SessionViewModel : ViewModelBase, IDisposable
     public ManualEntryViewModel Manual { get; }
     public ObservableCollection<WorklistEntry> ServerWorklist { get; } = new();
     public ObservableCollection<ReceivedResult> Results { get; } = new();
+    /// <summary>Points des résultats de contrôle qualité reçus, numérotés par série (test, échantillon).</summary>
+    public ObservableCollection<QcChartPoint> QcPoints { get; } = new();
     public ObservableCollection<ExchangeEntryViewModel> Exchanges { get; } = new();
     public ObservableCollection<WorklistGroup> WorklistGroups { get; } = new();
 

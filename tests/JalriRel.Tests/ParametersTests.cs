@@ -28,7 +28,8 @@ public class ParametersTests
         File.Delete(encodedFile);
         try
         {
-            Assert.Superset(new HashSet<string> { "H", "L", "A", "N" }, new Hl70078FlagsStore().GetDefinitions().Select(d => d.Value).ToHashSet());
+            Assert.Equal(["H", "L", "A", "N"], new Hl70078FlagsStore().GetDefinitions().Select(d => d.Value));
+            Assert.Empty(new EncodedResultCatalogStore().GetDefinitions());
             var flags = new Hl70078FlagsDialogViewModel(new Hl70078FlagsStore());
             var dlg = new Hl70078FlagsDialog { DataContext = flags };
             dlg.Show();
@@ -41,14 +42,15 @@ public class ParametersTests
             var enc = new EncodedResultsDialogViewModel(new EncodedResultCatalogStore());
             var edlg = new EncodedResultsDialog { DataContext = enc };
             edlg.Show();
-            enc.SelectedRow = enc.Rows.First(r => r.Value == "NEG");
-            enc.RemoveSelectedCommand.Execute(null);
+            enc.AddRowCommand.Execute(null);
+            (enc.Rows[^1].Value, enc.Rows[^1].AbnormalFlag) = ("NEG", "N");
             enc.AddRowCommand.Execute(null);
             (enc.Rows[^1].Value, enc.Rows[^1].AbnormalFlag) = ("EQV", "A");
+            enc.SelectedRow = enc.Rows.First(r => r.Value == "NEG");
+            enc.RemoveSelectedCommand.Execute(null);
             enc.SaveCommand.Execute(edlg);
             var back = new EncodedResultCatalogStore().GetDefinitions();
-            Assert.DoesNotContain(back, d => d.Value == "NEG");
-            Assert.Equal("A", back.Single(d => d.Value == "EQV").AbnormalFlag);
+            Assert.Equal("A", back.Single().AbnormalFlag);
         }
         finally
         {
