@@ -25,7 +25,7 @@ public sealed class LisSimulationService(ResultCatalogManager catalog)
 {
     private readonly ScenarioBanksStore _banks = new();
 
-    public string? CurrentHl7Specification { get; set; }
+    public string? CurrentHl7Specification { get; }
 
     /// <summary>Lignes de test actives des paramètres (la question multi-échantillons retire celles sans probabilité).</summary>
     public IList<TestLineViewModel> ActiveTests { get; set; } = new List<TestLineViewModel>();

@@ -58,9 +58,6 @@ public sealed class LocalizationService : System.ComponentModel.INotifyPropertyC
     public string Format(string key, params object[] args) =>
         string.Format(CultureInfo.CurrentCulture, GetString(key), args);
 
-    /// <summary>Clés d'une langue (pour vérifier que chaque langue les contient toutes).</summary>
-    public IReadOnlyCollection<string> KeysOf(string language) => Table(language).Keys;
-
     private Dictionary<string, string> Table(string language)
     {
         if (_tables.TryGetValue(language, out var table))

@@ -21,7 +21,7 @@ public static class ToastNotificationManager
 {
     public static ObservableCollection<ToastItem> Toasts { get; } = new();
 
-    public static TimeSpan Duration { get; set; } = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan Duration = TimeSpan.FromSeconds(5);
 
     public static void Info(string message) => Show(new ToastItem("info", string.Empty, message));
     public static void Error(string title, string message) => Show(new ToastItem("error", title, message));

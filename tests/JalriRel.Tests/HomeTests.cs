@@ -99,7 +99,8 @@ public class HomeTests
         Assert.NotEmpty(used);
         foreach (var culture in LocalizationService.SupportedCultures)
         {
-            var keys = LocalizationService.Instance.KeysOf(culture[..2]);
+            var keys = JsonSerializer.Deserialize<Dictionary<string, string>>(
+                File.ReadAllText(Path.Combine(src, "Localization/Lang", culture[..2] + ".json")))!.Keys;
             Assert.Empty(used.Where(k => !keys.Contains(k)).Select(k => $"{culture}: {k}"));
         }
     }
