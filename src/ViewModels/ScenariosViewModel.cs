@@ -14,7 +14,6 @@ using JalriRel.Services;
 using JalriRel.Views;
 using Avalonia.Threading;
 using NorveRel.Controls;
-using NorveRel.Paths;
 
 namespace JalriRel.ViewModels;
 
@@ -928,7 +927,7 @@ public partial class ScenariosViewModel : ViewModelBase
 
     // ─── Recipes ──────────────────────────────────────────────────────
 
-    private static readonly string RecipesFile = AppPaths.File("scenario-recipes.json");
+    private readonly ScenarioRecipesStore _recipesStore = new();
 
     private static readonly string[] RecipeKeys =
     [
@@ -943,23 +942,11 @@ public partial class ScenariosViewModel : ViewModelBase
 
     private void LoadRecipes()
     {
-        try
-        {
-            if (File.Exists(RecipesFile))
-                foreach (var r in JsonSerializer.Deserialize<List<ScenarioRecipeRowViewModel>>(File.ReadAllText(RecipesFile)) ?? [])
-                    Recipes.Add(r);
-        }
-        catch (Exception ex)
-        {
-            ToastNotificationManager.Warning("Recettes", "Fichier des recettes illisible : " + ex.Message);
-        }
+        foreach (var r in _recipesStore.GetDefinitions())
+            Recipes.Add(r);
     }
 
-    private void SaveRecipes()
-    {
-        Directory.CreateDirectory(AppPaths.ConfigFolder);
-        File.WriteAllText(RecipesFile, JsonSerializer.Serialize(Recipes, new JsonSerializerOptions { WriteIndented = true }));
-    }
+    private void SaveRecipes() => _recipesStore.SaveDefinitions(Recipes.ToList());
 
     [RelayCommand]
     private void SaveRecipe()
