@@ -28,7 +28,7 @@ public sealed class AutomatePeer
         return [_s.Connection.Hl7Engine.BuildAck(msg, "AA")];
     }
 
-    /// <summary>Range les commandes dans la worklist ; une commande déjà connue (même OrderId) est reprise telle quelle.</summary>
+    /// <summary>Range les commandes dans la worklist ; une commande déjà connue (même OrderId) prend les champs reçus et garde son statut.</summary>
     private Task<List<WorklistEntry>> AddOrdersAsync(List<WorklistEntry> orders) => _s.OnUi(() =>
     {
         var kept = new List<WorklistEntry>();
@@ -36,7 +36,8 @@ public sealed class AutomatePeer
         {
             var known = _s.ServerWorklist.FirstOrDefault(e => string.Equals(e.OrderId, o.OrderId, StringComparison.OrdinalIgnoreCase));
             if (known == null) _s.ServerWorklist.Add(o);
-            kept.Add(known ?? o);
+            else { o.Status = known.Status; _s.ServerWorklist[_s.ServerWorklist.IndexOf(known)] = o; }
+            kept.Add(o);
         }
         if (orders.Count > 0)
             _s.Log(LogLevel.Success, $"{orders.Count} commande(s) reçue(s) ({string.Join(", ", orders.Select(o => o.SampleId).Distinct())}).");

@@ -86,7 +86,7 @@ public sealed class LisPeer
         });
     }
 
-    /// <summary>Envoie les commandes : un OML^O33 par prélèvement (HL7) ou une transmission ASTM ; les lignes envoyées passent à SC.</summary>
+    /// <summary>Envoie les commandes : un OML^O33 par prélèvement (HL7) ou une transmission ASTM ; les lignes envoyées sans résultat passent à SC.</summary>
     public async Task PushOrdersAsync(IReadOnlyList<WorklistEntry> rows, CancellationToken ct)
     {
         if (rows.Count == 0) return;
@@ -94,7 +94,7 @@ public sealed class LisPeer
         if (_s.IsAstm)
         {
             if (await c.SendAsync(LabAstmMessages.BuildOrders(c, rows, "O"), ct))
-                await _s.OnUi(() => { foreach (var r in rows) r.Status = "SC"; });
+                await _s.OnUi(() => { foreach (var r in rows.Where(r => r.Status != "CM")) r.Status = "SC"; });
             else
                 _s.Log(LogLevel.Warning, "Lien inactif : commandes non envoyées.");
             return;
@@ -106,7 +106,7 @@ public sealed class LisPeer
             if (reply == null) continue;
             var ack = Hl7Parser.Parse(reply).AckCode;
             if (ack is "AA" or "CA")
-                await _s.OnUi(() => { foreach (var r in list) r.Status = "SC"; });
+                await _s.OnUi(() => { foreach (var r in list.Where(r => r.Status != "CM")) r.Status = "SC"; });
             else
                 _s.Log(LogLevel.Warning, $"OML {sample.Key} : accusé {ack}.");
         }

@@ -113,7 +113,7 @@ public static class LabAstmMessages
             {
                 OrderId = $"{sid}-{code}",
                 SampleId = sid,
-                PatientId = F(p, 2),
+                PatientId = F(p, 2).Length > 0 ? F(p, 2) : F(p, 3),
                 PatientLastName = F(p, 5).Split('^')[0],
                 PatientFirstName = Part(F(p, 5), 1),
                 PatientMaidenName = F(p, 6),
@@ -150,7 +150,7 @@ public static class LabAstmMessages
             {
                 OrderId = $"{sid}-{code}",
                 SampleId = sid,
-                PatientId = F(p, 2),
+                PatientId = F(p, 2).Length > 0 ? F(p, 2) : F(p, 3),
                 PatientName = string.Join(' ', Parts(F(p, 5))),
                 ObxSetId = F(res, 1),
                 TestCode = code,

@@ -199,8 +199,8 @@ public partial class ManualEntryViewModel : ViewModelBase
         var frames = new[]
         {
             $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{ctrl}",
-            "P|1|||<P-4 Patient ID>|<P-5 Nom>|<P-6 Prénom>|||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
-            "O|1||<O-3 Sample ID / SID>^^||^^^^<O-4 Code test>^<O-4 Libellé test>|||" + ctrl + "||||N",
+            "P|1||<P-4 Patient ID>||<P-6 Nom>^<P-6 Prénom>||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
+            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + ctrl + "||||N",
             "L|1|N"
         };
         return string.Join((char)AstmConstants.CR, frames);
@@ -213,9 +213,9 @@ public partial class ManualEntryViewModel : ViewModelBase
         var frames = new[]
         {
             $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{ctrl}",
-            "P|1|||<P-4 Patient ID>|<P-5 Nom>|<P-6 Prénom>|||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
-            "O|1||<O-3 Sample ID / SID>^^||^^^^<O-4 Code test>^<O-4 Libellé test>|||" + ctrl + "||||N",
-            "R|1||^^^^<O-4 Code test>^<O-4 Libellé test>|<R-4 Valeur>|<R-5 Unité>||<R-7 Flag>||F||||<R-13 Instrument>",
+            "P|1||<P-4 Patient ID>||<P-6 Nom>^<P-6 Prénom>||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
+            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + ctrl + "||||N",
+            "R|1|^^^^<O-5 Code test>^<O-5 Libellé test>|<R-4 Valeur>|<R-5 Unité>||<R-7 Flag>||F|||||<R-14 Instrument>",
             "L|1|N"
         };
         return string.Join((char)AstmConstants.CR, frames);

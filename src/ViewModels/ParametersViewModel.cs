@@ -235,12 +235,13 @@ public partial class ParametersViewModel : ObservableObject
     private bool multiParamErrorEnabled;
 
     /// <summary>
-    /// The Is*Source flags and ShowMultiSampleGenerateAction are computed from
+    /// The Is*Source flags, ShowSampleScenarioControls and ShowMultiSampleGenerateAction are computed from
     /// SelectedSimulationSource, so the view has to be told they changed.
     /// </summary>
     partial void OnSelectedSimulationSourceChanged(string value)
     {
         OnPropertyChanged(nameof(IsCatalogSource));
+        OnPropertyChanged(nameof(ShowSampleScenarioControls));
         OnPropertyChanged(nameof(IsRandomSource));
         OnPropertyChanged(nameof(IsBarcodeSidSource));
         OnPropertyChanged(nameof(IsMultiSampleSource));
@@ -265,6 +266,7 @@ public partial class ParametersViewModel : ObservableObject
         OnPropertyChanged(nameof(HasProtocolSupportIssue));
         OnPropertyChanged(nameof(ForcedCatalogVersion));
         OnPropertyChanged(nameof(ShowCatalogVersionPicker));
+        OnPropertyChanged(nameof(SupportedCatalogVersionsLabel));
     }
 
     partial void OnStreamInitialRequestStateChanged(bool value) => OnPropertyChanged(nameof(ShowStreamInitialRequestControls));

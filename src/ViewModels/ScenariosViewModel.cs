@@ -424,7 +424,8 @@ public partial class ScenariosViewModel : ViewModelBase
     {
         _session = session;
         IsAutomateConnection = session.Config.Mode == ConnectionMode.Automate;
-        IsLisWorklistUploadDelivery = ConnectionWorklistTopology.LisPushesOrders(session.Config);
+        IsLisWorklistUploadDelivery = ConnectionWorklistTopology.LisPushesOrders(session.Config)
+                                      || ConnectionWorklistTopology.LisPassiveWorklistDownload(session.Config);
         IsPeerConnected = session.IsConnected;
         if (IsAutomateConnection)
             SelectedCard = ScenarioCardKind.Automate;
@@ -946,7 +947,16 @@ public partial class ScenariosViewModel : ViewModelBase
             Recipes.Add(r);
     }
 
-    private void SaveRecipes() => _recipesStore.SaveDefinitions(Recipes.ToList());
+    /// <summary>Relit le fichier (l'autre session a pu l'écrire), remplace ou retire la recette nommée, puis l'enregistre.</summary>
+    private void SaveRecipes(string name, ScenarioRecipeRowViewModel? row)
+    {
+        Recipes.Clear();
+        LoadRecipes();
+        if (Recipes.FirstOrDefault(r => r.Name == name) is { } old)
+            Recipes.Remove(old);
+        if (row != null) Recipes.Add(row);
+        _recipesStore.SaveDefinitions(Recipes.ToList());
+    }
 
     [RelayCommand]
     private void SaveRecipe()
@@ -963,10 +973,7 @@ public partial class ScenariosViewModel : ViewModelBase
             SavedAt = DateTime.Now,
             Values = RecipeKeys.ToDictionary(k => k, k => JsonSerializer.SerializeToElement(GetType().GetProperty(k)!.GetValue(this))),
         };
-        if (Recipes.FirstOrDefault(r => r.Name == name) is { } old)
-            Recipes.Remove(old);
-        Recipes.Add(row);
-        SaveRecipes();
+        SaveRecipes(name, row);
         SelectedRecipe = row;
         NewRecipeName = "";
         ToastNotificationManager.Success("Recettes", $"Recette « {name} » enregistrée.");
@@ -987,8 +994,7 @@ public partial class ScenariosViewModel : ViewModelBase
         var row = SelectedRecipe!;
         if (!await UiDialogs.ConfirmAsync("Supprimer la recette", $"Supprimer la recette « {row.Name} » ?"))
             return;
-        Recipes.Remove(row);
         SelectedRecipe = null;
-        SaveRecipes();
+        SaveRecipes(row.Name, null);
     }
 }

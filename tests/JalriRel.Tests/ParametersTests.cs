@@ -1,7 +1,10 @@
 using System.Reflection;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using JalriRel.Models;
 using JalriRel.Services;
 using JalriRel.ViewModels;
@@ -57,6 +60,28 @@ public class ParametersTests
             File.Delete(flagsFile);
             File.Delete(encodedFile);
         }
+    }
+
+    [AvaloniaFact]
+    public void Parameters_tab_scrolls_to_its_buttons_and_labels_follow_protocol_and_source()
+    {
+        using var home = new HomeWindowViewModel();
+        var w = new ConfigurationWindow { DataContext = home.ConfigVm };
+        w.Show();
+        w.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        var import = w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Importer des paramètres…"));
+        import.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
+        Assert.InRange(import.TranslatePoint(new Point(0, import.Bounds.Height), w)!.Value.Y, 0, w.ClientSize.Height);
+        w.Close();
+
+        var p = home.ParamsVm;
+        var raised = new HashSet<string?>();
+        p.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        p.SelectedProtocol = p.AvailableProtocols.First(x => x != p.SelectedProtocol);
+        p.SelectedSimulationSource = p.AvailableSimulationSources.First(x => x != p.SelectedSimulationSource);
+        Assert.Superset(new HashSet<string?> { "SupportedCatalogVersionsLabel", "ShowSampleScenarioControls" }, raised);
     }
 
     [AvaloniaFact]

@@ -44,11 +44,12 @@ public class ScenarioTests
     [AvaloniaFact]
     public async Task Lis_batch_and_series_reach_the_automate_cards_gate_by_role()
     {
-        var s = await Open(LabProtocol.Hl7V251, WorklistDeliveryMode.UnsolicitedOmlUpload);
+        var s = await Open(LabProtocol.Hl7V251, WorklistDeliveryMode.UnsolicitedOmlDownload);
         try
         {
             var (l, a) = (s[0].Scenarios, s[1].Scenarios);
             Assert.StartsWith("3 échantillon(s), SID 10001 à 10003, envoyés", l.ImmediateSummary);
+            Assert.True(l.ShowBulkAutoSendHint);
             Assert.False(l.StartAutomateQueryOnlyCommand.CanExecute(null));
             Assert.False(a.StartImmediateBatchCommand.CanExecute(null) || a.StartNumberedSeriesCommand.CanExecute(null));
             Assert.True(a.OpenAdvancedAutomateDialogCommand.CanExecute(null));
@@ -156,19 +157,24 @@ public class ScenarioTests
         try
         {
             var v = s[0].Scenarios;
+            var b = new ScenariosViewModel(s[0]);
             v.SaveRecipeCommand.Execute(null);
             Assert.Empty(v.Recipes);
             (v.SeriesSampleIdPrefix, v.SeriesLastTube, v.FlowUseFixedInterval, v.NewRecipeName) = ("Q", 7, true, " Matin ");
             v.SaveRecipeCommand.Execute(null);
-            var b = new ScenariosViewModel(s[0]);
+            b.NewRecipeName = "Soir";
+            b.SaveRecipeCommand.Execute(null);
+            Assert.Equal(["Matin", "Soir"], b.Recipes.Select(r => r.Name));
             Assert.Equal(15m, b.SeriesLastTube);
             b.SelectedRecipe = b.Recipes.Single(r => r.Name == "Matin");
             b.LoadRecipeCommand.Execute(null);
             Assert.Equal(("Q", 7m, true), (b.SeriesSampleIdPrefix, b.SeriesLastTube, b.FlowUseFixedInterval));
             Assert.StartsWith("Tubes Q1 à Q7 (7 échantillon(s))", b.SeriesSummary);
             await b.DeleteRecipeCommand.ExecuteAsync(null);
-            Assert.Empty(b.Recipes);
-            Assert.Empty(new ScenariosViewModel(s[0]).Recipes);
+            v.SelectedRecipe = v.Recipes.Single(r => r.Name == "Matin");
+            await v.DeleteRecipeCommand.ExecuteAsync(null);
+            Assert.Equal(["Soir"], v.Recipes.Select(r => r.Name));
+            Assert.Equal(["Soir"], new ScenariosViewModel(s[0]).Recipes.Select(r => r.Name));
         }
         finally
         {

@@ -1,12 +1,18 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using JalriRel.Hl7;
 using JalriRel.Localization;
 using JalriRel.Models;
 using JalriRel.Services;
 using JalriRel.ViewModels;
+using JalriRel.Views;
 using Xunit;
 
 namespace JalriRel.Tests;
@@ -135,9 +141,66 @@ public class SessionTests
             Assert.All(l.ServerWorklist, e => Assert.Equal("SC", e.Status));
             Assert.False(d.IsEditingMode);
             await WaitUntil(() => a.ServerWorklist.Count == 3 && a.ServerWorklist.Any(e => e.TestCode == "K"));
+            await a.SendResultsAsync([new ReceivedResult { SampleId = "S1", TestCode = "GLU", Value = "5" }], default);
+            await WaitUntil(() => l.ServerWorklist[0].Status == "CM");
+            d.StartEditCommand.Execute(null);
+            d.EditableFirst!.Service = "URG";
+            await d.TerminateAndSendOmlCommand.ExecuteAsync(null);
+            Assert.Equal(["CM", "SC", "SC"], l.ServerWorklist.Select(e => e.Status));
+            await WaitUntil(() => a.ServerWorklist.All(e => e.Service == "URG"));
+            Assert.Equal("CM", a.ServerWorklist.Single(e => e.TestCode == "GLU").Status);
             d.DetachFromSession();
         }
         finally { await CloseAll(); }
+    }
+
+    [AvaloniaFact]
+    public async Task Astm_manual_templates_filled_as_labelled_are_filed_by_the_peer()
+    {
+        var values = new Dictionary<string, string>
+        {
+            ["<P-4 Patient ID>"] = "P9", ["<P-6 Nom>"] = "MARTIN", ["<P-6 Prénom>"] = "Anne", ["<P-8 Date naissance YYYYMMDD>"] = "19800101",
+            ["<P-9 Sexe>"] = "F", ["<O-3 Sample ID / SID>"] = "M1", ["<O-5 Code test>"] = "CRE", ["<O-5 Libellé test>"] = "Creatinine",
+            ["<R-4 Valeur>"] = "130", ["<R-5 Unité>"] = "µmol/L", ["<R-7 Flag>"] = "H"
+        };
+        async Task Send(SessionViewModel s, string code)
+        {
+            s.Connection.CurrentConfig!.TimeoutMs = 300;
+            s.Manual.Activate();
+            s.Manual.SelectedTemplate = s.Manual.Templates.Single(t => t.Code == code);
+            s.Manual.FrameToSend = values.Aggregate(s.Manual.FrameToSend, (f, v) => f.Replace(v.Key, v.Value));
+            await s.Manual.SendManualFrameCommand.ExecuteAsync(null);
+            s.Manual.Deactivate();
+        }
+        try
+        {
+            var (l, a) = await Open(LabProtocol.AstmE1381Lis01A2, WorklistDeliveryMode.QueryResponse);
+            await Send(l, "HPOL");
+            await WaitUntil(() => a.ServerWorklist.Count == 1);
+            var o = a.ServerWorklist[0];
+            Assert.Equal(("M1", "CRE", "Creatinine", "P9", "MARTIN", "Anne", "", "19800101", "F"),
+                (o.SampleId, o.TestCode, o.TestName, o.PatientId, o.PatientLastName, o.PatientFirstName, o.PatientMaidenName, o.PatientDob, o.PatientSex));
+            await Send(a, "HPRML");
+            await WaitUntil(() => l.Results.Count == 1);
+            var r = l.Results[0];
+            Assert.Equal(("M1", "CRE", "P9", "130", "µmol/L", "H"), (r.SampleId, r.TestCode, r.PatientId, r.Value, r.Unit, r.AbnormalFlag));
+        }
+        finally { await CloseAll(); }
+    }
+
+    [AvaloniaFact]
+    public void Log_console_stays_dark_under_the_pointer_and_with_the_focus()
+    {
+        var w = new Window { Width = 600, Height = 400, Content = new LogsView { DataContext = new LogsViewModel() } };
+        w.Show();
+        var box = w.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "ConsoleBox");
+        var border = box.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PART_BorderElement");
+        w.MouseMove(box.TranslatePoint(new Point(20, 20), w)!.Value);
+        box.Focus();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(box.IsPointerOver && box.IsFocused);
+        Assert.Equal(Color.Parse("#111827"), ((ISolidColorBrush)border.Background!).Color);
+        w.Close();
     }
 
     [Fact]
