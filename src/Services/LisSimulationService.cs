@@ -34,7 +34,7 @@ public sealed class LisSimulationService(ResultCatalogManager catalog)
 
     /// <summary>
     /// Banques lues et écrites dans ScenarioBanksStore, celles où puisent les scénarios. Les dates de naissance
-    /// sont affichées en jj/mm/aaaa et enregistrées en aaaammjj ; noms, prénoms et tests sont conservés.
+    /// sont affichées en jj/mm/aaaa et enregistrées en aaaammjj ; les noms suivent le dialogue, prénoms et tests sont conservés.
     /// </summary>
     public ScenarioBanksDialogResult? CurrentScenarioBanksData
     {
@@ -45,7 +45,8 @@ public sealed class LisSimulationService(ResultCatalogManager catalog)
                 Clinical: d.ClinicalTreatments,
                 Prescribers: d.Prescribers,
                 Services: d.Services,
-                BirthDates: d.BirthDates.Select(b => ConvertDate(b, "yyyyMMdd", "dd/MM/yyyy")).ToList());
+                BirthDates: d.BirthDates.Select(b => ConvertDate(b, "yyyyMMdd", "dd/MM/yyyy")).ToList(),
+                LastNames: d.LastNames);
         }
         set
         {
@@ -56,6 +57,7 @@ public sealed class LisSimulationService(ResultCatalogManager catalog)
             d.Prescribers = value.Prescribers;
             d.Services = value.Services;
             d.BirthDates = value.BirthDates.Select(b => ConvertDate(b, "dd/MM/yyyy", "yyyyMMdd")).ToList();
+            d.LastNames = value.LastNames;
             _banks.SaveData(d);
         }
     }

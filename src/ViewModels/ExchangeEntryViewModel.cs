@@ -24,6 +24,9 @@ public partial class ExchangeEntryViewModel : ObservableObject
         LocalizationService.Instance.CultureChanged += OnCultureChanged;
     }
 
+    /// <summary>Se désabonne du changement de langue (fermeture de la session).</summary>
+    public void Detach() => LocalizationService.Instance.CultureChanged -= OnCultureChanged;
+
     private void OnCultureChanged(object? sender, EventArgs e)
     {
         OnPropertyChanged(nameof(DirectionLabel));

@@ -465,16 +465,23 @@ public partial class ParametersViewModel : ObservableObject
         }
 
         var path = file.Path.LocalPath;
-        // The ".json" extension is appended only when the chosen path contains no dot at all.
-        if (!path.Contains('.'))
+        // The ".json" extension is appended only when the chosen file name has no extension.
+        if (!Path.HasExtension(path))
         {
             path += ".json";
         }
 
         var payload = BuildProfilePayload();
         var json = System.Text.Json.JsonSerializer.Serialize(payload, ProfileJsonOptions);
-        await File.WriteAllTextAsync(path, json);
-        ToastNotificationManager.Info($"Paramètres exportés : {path}");
+        try
+        {
+            await File.WriteAllTextAsync(path, json);
+            ToastNotificationManager.Info($"Paramètres exportés : {path}");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ToastNotificationManager.Error("Échec export", $"Impossible d'écrire le fichier : {ex.Message}");
+        }
     }
 
     [RelayCommand]
@@ -840,7 +847,8 @@ public partial class ParametersViewModel : ObservableObject
             Clinical: L(ScenarioClinical1, ScenarioClinical2, ScenarioClinical3),
             Prescribers: L(ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3),
             Services: L(ScenarioService1, ScenarioService2, ScenarioService3),
-            BirthDates: L(ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3));
+            BirthDates: L(ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3),
+            LastNames: new());
         return surcharge.Clinical.Count + surcharge.Prescribers.Count + surcharge.Services.Count + surcharge.BirthDates.Count == 0
             ? null
             : surcharge;

@@ -36,9 +36,9 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
     private StringLineViewModel? _selectedLastName;
 
     /// <summary>
-    /// Rebuilds the four banks from the given data, or from the defaults when it is null.
-    /// Afterwards each of the four banks holds at least one line, because any bank left empty gets
-    /// a placeholder line.
+    /// Rebuilds the five banks from the given data, or from the defaults when it is null.
+    /// Afterwards each of the first four banks holds at least one line, because any of them left
+    /// empty gets a placeholder line.
     /// </summary>
     internal void Initialize(ScenarioBanksDialogResult? existingData)
     {
@@ -46,6 +46,7 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
         Services.Clear();
         Prescribers.Clear();
         BirthDates.Clear();
+        LastNames.Clear();
 
         // Non-null data whose lists are empty still goes through the placeholder checks below, so
         // an empty bank never reaches the view.
@@ -69,6 +70,11 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
         foreach (var item in data.BirthDates)
         {
             BirthDates.Add(new StringLineViewModel { Text = item });
+        }
+
+        foreach (var item in data.LastNames)
+        {
+            LastNames.Add(new StringLineViewModel { Text = item });
         }
 
         if (ClinicalTreatments.Count == 0)
@@ -262,11 +268,16 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
             .Select(x => x.Text?.Trim() ?? string.Empty)
             .ToList();
 
+        var lastNames = LastNames
+            .Select(x => x.Text?.Trim() ?? string.Empty)
+            .ToList();
+
         return new ScenarioBanksDialogResult(
             Clinical: clinical,
             Prescribers: prescribers,
             Services: services,
-            BirthDates: birthDates);
+            BirthDates: birthDates,
+            LastNames: lastNames);
     }
 
     private static ScenarioBanksDialogResult BuildDefaultData()
@@ -276,6 +287,7 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
             Clinical: new System.Collections.Generic.List<string> { "Traitement non renseigné." },
             Prescribers: new System.Collections.Generic.List<string> { "Médecin prescripteur" },
             Services: new System.Collections.Generic.List<string> { "Service laboratoire" },
-            BirthDates: new System.Collections.Generic.List<string> { DateTime.Today.AddYears(-45).ToString("dd/MM/yyyy") });
+            BirthDates: new System.Collections.Generic.List<string> { DateTime.Today.AddYears(-45).ToString("dd/MM/yyyy") },
+            LastNames: new System.Collections.Generic.List<string>());
     }
 }

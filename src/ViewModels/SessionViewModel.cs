@@ -164,6 +164,7 @@ public partial class SessionViewModel : ViewModelBase, IDisposable
     public void Dispose()
     {
         if (_manualActive) Manual.Deactivate();
+        foreach (var x in Exchanges) x.Detach();
         Connection.Dispose();
     }
 }

@@ -42,11 +42,11 @@ public partial class WorklistGroupDetailViewModel : ObservableObject
     /// <summary>Se détache du <see cref="SessionViewModel.ServerWorklist"/> (changement d’onglet).</summary>
     public void DetachFromSession()
     {
-        // Without a session no worklist handler was attached, and rows taken from Group.Entries
-        // keep their handlers. Call this before dropping the view model, or the server worklist
-        // keeps it alive and it keeps reacting to changes.
-        if (_session == null) return;
-        _session.ServerWorklist.CollectionChanged -= OnServerWorklistChanged;
+        // Without a session no worklist handler was attached; the row handlers are removed in
+        // both cases. Call this before dropping the view model, or the server worklist or the
+        // group's entries keep it alive and it keeps reacting to changes.
+        if (_session != null)
+            _session.ServerWorklist.CollectionChanged -= OnServerWorklistChanged;
         foreach (var row in EditableRows)
             row.PropertyChanged -= OnEditableRowPropertyChanged;
     }

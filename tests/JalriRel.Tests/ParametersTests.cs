@@ -141,9 +141,18 @@ public class ParametersTests
         try
         {
             var svc = new LisSimulationService(new ResultCatalogManager());
-            svc.CurrentScenarioBanksData = svc.CurrentScenarioBanksData! with { Clinical = ["Bilan X"], BirthDates = ["25/12/1980"] };
+            var dialog = new ScenarioBanksDialogViewModel();
+            object? Dlg(string name, params object?[] args) =>
+                typeof(ScenarioBanksDialogViewModel).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, args);
+            Dlg("Initialize", svc.CurrentScenarioBanksData! with { Clinical = ["Bilan X"], BirthDates = ["25/12/1980"] });
+            dialog.AddLastNameCommand.Execute(null);
+            dialog.LastNames[^1].Text = "ZOLA";
+            svc.CurrentScenarioBanksData = (ScenarioBanksDialogResult)Dlg("BuildResult")!;
             var d = new ScenarioBanksStore().GetData();
             Assert.Equal(["Bilan X"], d.ClinicalTreatments);
+            Assert.Equal("ZOLA", d.LastNames[^1]);
+            Dlg("Initialize", svc.CurrentScenarioBanksData);
+            Assert.Equal("ZOLA", dialog.LastNames[^1].Text);
             Assert.Equal(["19801225"], d.BirthDates);
             Assert.Equal(["25/12/1980"], new LisSimulationService(new ResultCatalogManager()).CurrentScenarioBanksData!.BirthDates);
         }
