@@ -37,7 +37,7 @@ public sealed class Hl7Message
     /// </summary>
     public string Version        => this["MSH"]?[11] ?? "2.5.1";
 
-    /// <summary>MSH-20 (Message Profile Identifier) — IPU No. selon BP.53.</summary>
+    /// <summary>MSH-21 (Message Profile Identifier) — IPU No. selon BP.53.</summary>
     public string MessageProfileIdentifier => this["MSH"]?[20] ?? string.Empty;
 
     /// <summary>MSA-1 AckCode for ACK messages.</summary>

@@ -318,7 +318,7 @@ public partial class ScenariosViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(PauseScenarioCommand))]
     [NotifyCanExecuteChangedFor(nameof(ResumeScenarioCommand))]
     private bool _isRealisticLisSimulationRunning;
-    /// <summary>Stop-all button visible when ANY scenario is running or queued (broadened beyond Realistic-only).</summary>
+    /// <summary>Stop-all button, visible when any scenario is running or queued, not only the realistic simulation.</summary>
     [SuppressMessage("CommunityToolkit.Mvvm.SourceGenerators.ObservablePropertyGenerator", "MVVMTK0034:Direct field reference to [ObservableProperty] backing field", Justification = "Reads backing field during generated property setter.")]
     public bool ShowRealisticLisStopButton =>
         IsRealisticLisSimulationRunning || IsScenarioBusy || IsAutomateRandomResultsRunning;

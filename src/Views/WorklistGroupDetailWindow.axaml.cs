@@ -10,7 +10,7 @@ using JalriRel.ViewModels;
 namespace JalriRel.Views;
 
 /// <summary>
-/// Worklist 변경 사항 그룹 상세 모달.
+/// Modale de détail d'un groupe de la worklist.
 /// </summary>
 public partial class WorklistGroupDetailWindow : Window
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JalriRel.Tests;
 
-/// <summary>Jobs 1 à 4 et 16 : fenêtre d'accueil, licence, langue, aide et à propos, console.</summary>
+/// <summary>Fenêtre d'accueil, licence, langue, aide et à propos, console.</summary>
 public class HomeTests
 {
     [AvaloniaFact]

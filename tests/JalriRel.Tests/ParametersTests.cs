@@ -14,7 +14,7 @@ using Xunit;
 
 namespace JalriRel.Tests;
 
-/// <summary>Jobs 11 et 12 : catalogues 0078 et résultats codés, paramètres, banques de scénarios et de résultats.</summary>
+/// <summary>Catalogues 0078 et résultats codés, paramètres, banques de scénarios et de résultats.</summary>
 public class ParametersTests
 {
     public ParametersTests() => Directory.CreateDirectory(AppPaths.ConfigFolder);
@@ -221,8 +221,8 @@ public class ParametersTests
     }
 
     [Theory]
-    [InlineData("HL7 v2.5.1", "2.5.1", true)]
-    [InlineData("HL7 v2.5.1", "LIS2-A2", false)]
+    [InlineData(LisProtocolSpecs.Hl7V251, "2.5.1", true)]
+    [InlineData(LisProtocolSpecs.Hl7V251, "LIS2-A2", false)]
     [InlineData("ASTM 1394", "LIS2-A2", false)]
     public void Catalogue_support_check_refuses_unsupported_pairs(string protocol, string version, bool ok)
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace JalriRel.Tests;
 
-/// <summary>Jobs 13 à 15 : scénarios LIS et Automate, dialogue avancé, recettes.</summary>
+/// <summary>Scénarios LIS et Automate, dialogue avancé, recettes.</summary>
 public class ScenarioTests
 {
     static async Task WaitUntil(Func<bool> c, int s = 15)

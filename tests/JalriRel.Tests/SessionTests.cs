@@ -17,7 +17,7 @@ using Xunit;
 
 namespace JalriRel.Tests;
 
-/// <summary>Jobs 5, 6, 9 et 10 : configuration, sessions LIS et Automate, pairs simulés, détail d'un prélèvement.</summary>
+/// <summary>Configuration, sessions LIS et Automate, pairs simulés, détail d'un prélèvement.</summary>
 public class SessionTests
 {
     static async Task WaitUntil(Func<bool> c)
