@@ -114,7 +114,7 @@ public partial class ParametersViewModel : ObservableObject
     public bool UseGenericSampleOverlay { get; set; } = true;
 
     // Ligne courante des IC : capturée à INITIALISATION_SESSION et réinjectée dans chaque
-    // payload de résultat (un seul résultat aléatoire par session). Vide si aucune IC envoyée yet.
+    // payload de résultat (un seul résultat aléatoire par session). Vide tant qu'aucune IC n'a été envoyée.
     public string PresenceIndicators { get; set; } = string.Empty;
 
     [ObservableProperty]
@@ -385,7 +385,7 @@ public partial class ParametersViewModel : ObservableObject
             return;
         }
 
-        var options = new FilePickerFileType("Fichiers résultats JSON")
+        var fileType = new FilePickerFileType("Fichiers résultats JSON")
         {
             Patterns = ["*.json"],
             MimeTypes = ["application/json"]
@@ -395,7 +395,7 @@ public partial class ParametersViewModel : ObservableObject
         {
             Title = "Sélectionner le fichier des résultats initiaux",
             AllowMultiple = false,
-            FileTypeFilter = [options]
+            FileTypeFilter = [fileType]
         });
 
         var filePath = files.FirstOrDefault()?.Path.LocalPath;
@@ -414,7 +414,7 @@ public partial class ParametersViewModel : ObservableObject
             return;
         }
 
-        var options = new FilePickerFileType("Listes de codes-barres")
+        var fileType = new FilePickerFileType("Listes de codes-barres")
         {
             Patterns = ["*.txt"],
             MimeTypes = ["text/plain"]
@@ -424,7 +424,7 @@ public partial class ParametersViewModel : ObservableObject
         {
             Title = "Sélectionner la liste des codes-barres",
             AllowMultiple = false,
-            FileTypeFilter = [options]
+            FileTypeFilter = [fileType]
         });
 
         var filePath = files.FirstOrDefault()?.Path.LocalPath;
@@ -841,13 +841,13 @@ public partial class ParametersViewModel : ObservableObject
     // Surcharge clinique saisie ligne par ligne ; null quand tout est vide.
     private ScenarioBanksDialogResult? BuildClinicalSurcharge()
     {
-        static List<string> L(params string[] values) =>
+        static List<string> NonBlank(params string[] values) =>
             values.Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v.Trim()).ToList();
         var surcharge = new ScenarioBanksDialogResult(
-            Clinical: L(ScenarioClinical1, ScenarioClinical2, ScenarioClinical3),
-            Prescribers: L(ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3),
-            Services: L(ScenarioService1, ScenarioService2, ScenarioService3),
-            BirthDates: L(ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3),
+            Clinical: NonBlank(ScenarioClinical1, ScenarioClinical2, ScenarioClinical3),
+            Prescribers: NonBlank(ScenarioPrescriber1, ScenarioPrescriber2, ScenarioPrescriber3),
+            Services: NonBlank(ScenarioService1, ScenarioService2, ScenarioService3),
+            BirthDates: NonBlank(ScenarioBirthDate1, ScenarioBirthDate2, ScenarioBirthDate3),
             LastNames: new());
         return surcharge.Clinical.Count + surcharge.Prescribers.Count + surcharge.Services.Count + surcharge.BirthDates.Count == 0
             ? null
