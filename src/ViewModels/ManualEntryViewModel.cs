@@ -195,12 +195,12 @@ public partial class ManualEntryViewModel : ViewModelBase
     private string BuildHpolTemplate()
     {
         var (senderParty, senderName) = SenderIdentity();
-        var ctrl = AstmTimestamp();
+        var timestamp = AstmTimestamp();
         var frames = new[]
         {
-            $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{ctrl}",
+            $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{timestamp}",
             "P|1||<P-4 Patient ID>||<P-6 Nom>^<P-6 Prénom>||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
-            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + ctrl + "||||N",
+            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + timestamp + "||||N",
             "L|1|N"
         };
         return string.Join((char)AstmConstants.CR, frames);
@@ -209,12 +209,12 @@ public partial class ManualEntryViewModel : ViewModelBase
     private string BuildHprmlTemplate()
     {
         var (senderParty, senderName) = SenderIdentity();
-        var ctrl = AstmTimestamp();
+        var timestamp = AstmTimestamp();
         var frames = new[]
         {
-            $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{ctrl}",
+            $"H|1|\\^&|{senderParty}|{senderName}|||||P|1|{timestamp}",
             "P|1||<P-4 Patient ID>||<P-6 Nom>^<P-6 Prénom>||<P-8 Date naissance YYYYMMDD>|<P-9 Sexe>",
-            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + ctrl + "||||N",
+            "O|1|<O-3 Sample ID / SID>^^||^^^^<O-5 Code test>^<O-5 Libellé test>|||" + timestamp + "||||N",
             "R|1|^^^^<O-5 Code test>^<O-5 Libellé test>|<R-4 Valeur>|<R-5 Unité>||<R-7 Flag>||F|||||<R-14 Instrument>",
             "L|1|N"
         };
@@ -284,8 +284,8 @@ public partial class ManualEntryViewModel : ViewModelBase
 
     private string Msh(string messageType, string controlId, string recvApp, string recvFac, string profileIdentifier)
     {
-        var rcp = _manager.Hl7Engine;
-        return $"MSH|^~\\&|{rcp.AppName}|{rcp.AppFacility}|{recvApp}|{recvFac}|{Timestamp()}||{messageType}|{controlId}|P|2.5.1|||NE|AL||{rcp.CharacterSet}|||{profileIdentifier}";
+        var engine = _manager.Hl7Engine;
+        return $"MSH|^~\\&|{engine.AppName}|{engine.AppFacility}|{recvApp}|{recvFac}|{Timestamp()}||{messageType}|{controlId}|P|2.5.1|||NE|AL||{engine.CharacterSet}|||{profileIdentifier}";
     }
 
     private static string NormalizeHl7(string raw)
