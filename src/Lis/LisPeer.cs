@@ -11,18 +11,18 @@ namespace JalriRel.Lis;
 /// </summary>
 public sealed class LisPeer
 {
-    private readonly SessionViewModel _s;
+    private readonly SessionViewModel _session;
 
-    public LisPeer(SessionViewModel session) => _s = session;
+    public LisPeer(SessionViewModel session) => _session = session;
 
     public async Task<IReadOnlyList<string>> HandleAsync(string message)
     {
-        var c = _s.Connection;
-        if (_s.IsAstm)
+        var c = _session.Connection;
+        if (_session.IsAstm)
         {
             if (LabAstmMessages.IsQuery(message, out var astmSid))
-                return [LabAstmMessages.BuildOrders(c, await _s.OnUi(() => TakeOrders(astmSid)), "Q")];
-            await StoreResultsAsync(LabAstmMessages.ParseResults(message, _s.Config.QcNteOptions));
+                return [LabAstmMessages.BuildOrders(c, await _session.OnUi(() => TakeOrders(astmSid)), "Q")];
+            await StoreResultsAsync(LabAstmMessages.ParseResults(message, _session.Config.QcNteOptions));
             return [];
         }
 
@@ -31,10 +31,10 @@ public sealed class LisPeer
         {
             case "QBP":
                 var sid = msg["QPD"]?.Component(3, 1).Trim();
-                return [LabHl7Messages.BuildRsp(c, msg, await _s.OnUi(() => TakeOrders(sid)))];
+                return [LabHl7Messages.BuildRsp(c, msg, await _session.OnUi(() => TakeOrders(sid)))];
             case "OUL":
             case "ORU":
-                await StoreResultsAsync(LabHl7Messages.ParseResults(msg, _s.Config.QcNteOptions));
+                await StoreResultsAsync(LabHl7Messages.ParseResults(msg, _session.Config.QcNteOptions));
                 break;
         }
         return [c.Hl7Engine.BuildAck(msg, "AA")];
@@ -47,11 +47,11 @@ public sealed class LisPeer
     private List<WorklistEntry> TakeOrders(string? sampleId)
     {
         var all = string.IsNullOrEmpty(sampleId) || sampleId is "*" or "ALL";
-        var rows = _s.ServerWorklist
+        var rows = _session.ServerWorklist
             .Where(e => all ? e.Status == "NW" : string.Equals(e.SampleId, sampleId, StringComparison.OrdinalIgnoreCase) && e.Status != "CM")
             .ToList();
         foreach (var r in rows) r.Status = "SC";
-        _s.Log(LogLevel.Info, $"Requête worklist {(all ? "globale" : sampleId)} : {rows.Count} commande(s) répondue(s).");
+        _session.Log(LogLevel.Info, $"Requête worklist {(all ? "globale" : sampleId)} : {rows.Count} commande(s) répondue(s).");
         return rows;
     }
 
@@ -59,30 +59,30 @@ public sealed class LisPeer
     {
         if (results.Count == 0) return;
         var flags = new Hl70078FlagsStore().GetDefinitions();
-        await _s.OnUi(() =>
+        await _session.OnUi(() =>
         {
             foreach (var r in results)
             {
                 var stored = r.WithAbnormalFlagDescription(LabHl7Messages.DescribeFlags(r.AbnormalFlag, flags));
-                _s.Results.Add(stored);
+                _session.Results.Add(stored);
                 if (stored.IsQualityControl)
-                    _s.QcPoints.Add(new QcChartPoint
+                    _session.QcPoints.Add(new QcChartPoint
                     {
                         TestCode = stored.TestCode, TestName = stored.TestName, SampleId = stored.SampleId, OrderId = stored.OrderId,
-                        RunIndex = _s.QcPoints.Count(p => p.TestCode == stored.TestCode && p.SampleId == stored.SampleId) + 1,
+                        RunIndex = _session.QcPoints.Count(p => p.TestCode == stored.TestCode && p.SampleId == stored.SampleId) + 1,
                         Timestamp = stored.Timestamp, ValueRaw = stored.Value, Unit = stored.Unit, ReferenceRange = stored.ReferenceRange,
                         NumericValue = double.TryParse(stored.Value.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null,
                         QcLot = stored.QcLot, QcLevel = stored.QcLevel, AbnormalFlag = stored.AbnormalFlag,
                         AbnormalFlagDescription = stored.AbnormalFlagDescription, Status = stored.Status
                     });
-                foreach (var row in _s.ServerWorklist.Where(e =>
+                foreach (var row in _session.ServerWorklist.Where(e =>
                              string.Equals(e.SampleId, r.SampleId, StringComparison.OrdinalIgnoreCase)
                              && string.Equals(e.TestCode, r.TestCode, StringComparison.OrdinalIgnoreCase)))
                     row.Status = "CM";
             }
-            _s.RefreshWorklistGroups();
-            _s.Log(LogLevel.Success, $"{results.Count} résultat(s) reçu(s) ({string.Join(", ", results.Select(r => r.SampleId).Distinct())}).");
+            _session.RefreshWorklistGroups();
+            _session.Log(LogLevel.Success, $"{results.Count} résultat(s) reçu(s) ({string.Join(", ", results.Select(r => r.SampleId).Distinct())}).");
         });
     }
 
@@ -90,25 +90,25 @@ public sealed class LisPeer
     public async Task PushOrdersAsync(IReadOnlyList<WorklistEntry> rows, CancellationToken ct)
     {
         if (rows.Count == 0) return;
-        var c = _s.Connection;
-        if (_s.IsAstm)
+        var c = _session.Connection;
+        if (_session.IsAstm)
         {
             if (await c.SendAsync(LabAstmMessages.BuildOrders(c, rows, "O"), ct))
-                await _s.OnUi(() => { foreach (var r in rows.Where(r => r.Status != "CM")) r.Status = "SC"; });
+                await _session.OnUi(() => { foreach (var r in rows.Where(r => r.Status != "CM")) r.Status = "SC"; });
             else
-                _s.Log(LogLevel.Warning, "Lien inactif : commandes non envoyées.");
+                _session.Log(LogLevel.Warning, "Lien inactif : commandes non envoyées.");
             return;
         }
         foreach (var sample in rows.GroupBy(r => r.SampleId))
         {
             var list = sample.ToList();
-            var reply = await _s.RequestAsync(LabHl7Messages.BuildOml(c, list), ct);
+            var reply = await _session.RequestAsync(LabHl7Messages.BuildOml(c, list), ct);
             if (reply == null) continue;
             var ack = Hl7Parser.Parse(reply).AckCode;
             if (ack is "AA" or "CA")
-                await _s.OnUi(() => { foreach (var r in list.Where(r => r.Status != "CM")) r.Status = "SC"; });
+                await _session.OnUi(() => { foreach (var r in list.Where(r => r.Status != "CM")) r.Status = "SC"; });
             else
-                _s.Log(LogLevel.Warning, $"OML {sample.Key} : accusé {ack}.");
+                _session.Log(LogLevel.Warning, $"OML {sample.Key} : accusé {ack}.");
         }
     }
 }
