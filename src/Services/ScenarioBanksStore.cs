@@ -16,7 +16,7 @@ public sealed class ScenarioBanksStore
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
-        PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 
     public static string StoreFilePath =>
@@ -116,7 +116,7 @@ public sealed class ScenarioBanksStore
     {
         // Trims each entry, drops blanks and removes exact duplicates, keeping first-seen order;
         // comparison is case-sensitive, so "Cardio" and "CARDIO" both stay.
-        static List<string> L(IEnumerable<string> xs) =>
+        static List<string> Clean(IEnumerable<string> xs) =>
             xs.Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().ToList();
 
         var defaults = CreateDefaultData();
@@ -146,12 +146,12 @@ public sealed class ScenarioBanksStore
 
         return new ScenarioBanksData
         {
-            ClinicalTreatments = OrDef(L(d.ClinicalTreatments), defaults.ClinicalTreatments),
-            Services = OrDef(L(d.Services), defaults.Services),
-            Prescribers = OrDef(L(d.Prescribers), defaults.Prescribers),
-            BirthDates = OrDef(L(d.BirthDates), defaults.BirthDates),
-            LastNames = OrDef(L(d.LastNames), defaults.LastNames),
-            FirstNames = OrDef(L(d.FirstNames), defaults.FirstNames),
+            ClinicalTreatments = OrDef(Clean(d.ClinicalTreatments), defaults.ClinicalTreatments),
+            Services = OrDef(Clean(d.Services), defaults.Services),
+            Prescribers = OrDef(Clean(d.Prescribers), defaults.Prescribers),
+            BirthDates = OrDef(Clean(d.BirthDates), defaults.BirthDates),
+            LastNames = OrDef(Clean(d.LastNames), defaults.LastNames),
+            FirstNames = OrDef(Clean(d.FirstNames), defaults.FirstNames),
             Tests = tests.Count > 0 ? tests : defaults.Tests.ToList()
         };
     }

@@ -284,10 +284,10 @@ public sealed partial class ScenarioBanksDialogViewModel : ObservableObject
     {
         // These values match the placeholders used by Initialize for empty banks.
         return new ScenarioBanksDialogResult(
-            Clinical: new System.Collections.Generic.List<string> { "Traitement non renseigné." },
-            Prescribers: new System.Collections.Generic.List<string> { "Médecin prescripteur" },
-            Services: new System.Collections.Generic.List<string> { "Service laboratoire" },
-            BirthDates: new System.Collections.Generic.List<string> { DateTime.Today.AddYears(-45).ToString("dd/MM/yyyy") },
-            LastNames: new System.Collections.Generic.List<string>());
+            Clinical: new List<string> { "Traitement non renseigné." },
+            Prescribers: new List<string> { "Médecin prescripteur" },
+            Services: new List<string> { "Service laboratoire" },
+            BirthDates: new List<string> { DateTime.Today.AddYears(-45).ToString("dd/MM/yyyy") },
+            LastNames: new List<string>());
     }
 }

@@ -57,9 +57,9 @@ public partial class WorklistGroupDetailViewModel : ObservableObject
         // touching a row of this sample trigger one, and changes to other samples are ignored.
         var need = e.Action == NotifyCollectionChangedAction.Reset;
         if (e.NewItems != null)
-            need = need | e.NewItems.Cast<WorklistEntry>().Any(SameSampleRow);
+            need |= e.NewItems.Cast<WorklistEntry>().Any(SameSampleRow);
         if (e.OldItems != null)
-            need = need | e.OldItems.Cast<WorklistEntry>().Any(SameSampleRow);
+            need |= e.OldItems.Cast<WorklistEntry>().Any(SameSampleRow);
         if (need)
             SyncEditableRowsFromServer();
     }

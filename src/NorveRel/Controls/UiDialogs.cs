@@ -27,7 +27,7 @@ public static class UiDialogs
         {
             Title = title, Width = 420, SizeToContent = SizeToContent.Height, MinHeight = 180,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, CanResize = false,
-            TransparencyLevelHint = new[] { Avalonia.Controls.WindowTransparencyLevel.None }
+            TransparencyLevelHint = new[] { WindowTransparencyLevel.None }
         };
         // Stays null when the window is closed by its title bar or the system, which the final
         // check treats as a refusal.
@@ -38,7 +38,7 @@ public static class UiDialogs
         // and the value must already be there.
         yes.Click += (_, _) => { result = true; dlg.Close(); };
         no.Click += (_, _) => { result = false; dlg.Close(); };
-        dlg.Content = new StackPanel { Margin = new Avalonia.Thickness(26), Spacing = 18, Children =
+        dlg.Content = new StackPanel { Margin = new Thickness(26), Spacing = 18, Children =
         {
             new TextBlock { Text = title, FontSize = 20, FontWeight = Avalonia.Media.FontWeight.SemiBold },
             new TextBlock { Text = message, FontSize = 15, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
